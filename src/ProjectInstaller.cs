@@ -47,7 +47,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       serviceInstaller1.ServiceName = serviceName;
       
       // Only the exact value "S" adds the flag. Anything else passes an empty argument.
-      escalaExe = escalaExe == "S" ? "SEMESCALAEXE" : "";
+      escalaExe = escalaExe == "S" ? "/SEMESCALAEXE" : "";
       
       // Runs after ServiceName is set so the display name shows the instance name, letting several
       // instances be told apart.

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Management;
 namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure.Service
 {
+    using Process = System.Diagnostics.Process;
     /// <summary>
     /// Finds, stops and starts EscalaProcessSystem workers, telling them apart only by their
     /// command line.
