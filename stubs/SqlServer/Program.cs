@@ -73,9 +73,6 @@ internal static class Program
             case 0x03: // RPC
               RunRpc(writer, connection, message);
               break;
-            case 0x06: // attention
-              WriteDone(writer, 0x20, 0);
-              break;
             default:
               WriteError(writer, "Tipo de pacote TDS não suportado: " + type);
               break;
