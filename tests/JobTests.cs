@@ -77,8 +77,8 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
         Exec("DELETE FROM " + table);
       }
 
-      Exec("INSERT INTO MS_ORQUESTRADOR (HANDLE, NOMESERVICO, STATUS) VALUES (1, 'TESTE', 4)");
-      Exec("INSERT INTO MS_ORQUESTRADOR (HANDLE, NOMESERVICO, STATUS) VALUES (2, 'OUTRO', 4)");
+      Exec("INSERT INTO MS_ORQUESTRADOR (HANDLE, NOMESERVICO, STATUS) VALUES (@P0, @P1, @P2)", 1, Name, 4);
+      Exec("INSERT INTO MS_ORQUESTRADOR (HANDLE, NOMESERVICO, STATUS) VALUES (@P0, @P1, @P2)", 2, "OUTRO", 4);
     }
 
     public void Dispose()
@@ -88,6 +88,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
         Invoke(service, "OnStop");
       }
 
+      _services.Clear();
       foreach (var worker in System.Diagnostics.Process.GetProcessesByName("EscalaProcessSystem"))
       {
         worker.Kill();
@@ -111,7 +112,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
         command.AddText(sql);
         for (int i = 0; i < values.Length; i++)
         {
-          command.AddParam("P" + i, values[i] is DateTime ? DbType.DateTime : DbType.Int32, values[i]);
+          command.AddParam("P" + i, values[i] is DateTime ? DbType.DateTime : values[i] is string ? DbType.String : DbType.Int32, values[i]);
         }
 
         command.Exec();
@@ -137,8 +138,9 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
 
     private void AddProcess(int handle, string name, int instances, int status = 4, int orchestrator = 1)
     {
-      Exec($"INSERT INTO MS_TIPOPROCESSOSERVIDOR (HANDLE, NOMEINTERNO) VALUES ({handle}, '{name}')");
-      Exec($"INSERT INTO MS_ORQUESTRADORPROCESSO (HANDLE, ORQUESTRADOR, PROCESSO, QUANTIDADEINSTANCIA, STATUS) VALUES ({handle}, {orchestrator}, {handle}, {instances}, {status})");
+      Exec("INSERT INTO MS_TIPOPROCESSOSERVIDOR (HANDLE, NOMEINTERNO) VALUES (@P0, @P1)", handle, name);
+      Exec("INSERT INTO MS_ORQUESTRADORPROCESSO (HANDLE, ORQUESTRADOR, PROCESSO, QUANTIDADEINSTANCIA, STATUS) VALUES (@P0, @P1, @P0, @P2, @P3)",
+           handle, orchestrator, instances, status);
     }
 
     private void AddRunningAudit(int handle, int orchestrator, int pid, DateTime login, DateTime lastUpdate)
