@@ -97,7 +97,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       var span = _logoutDate - _loginDate;
       _days = span?.Days ?? 0;
       _hours = span?.Hours ?? 0;
-      _hours += (decimal)((span?.Minutes ?? 0) * 0.1);
+      _hours += (span?.Minutes ?? 0) / 60m;
     }
   }
 }

@@ -30,6 +30,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
     private string _systemServerName;
     
     private Timer _timer;
+    private readonly object _passLock = new object();
 
     private System.ComponentModel.IContainer components;
 
@@ -112,57 +113,65 @@ namespace Dorbera.Tecnologia.EscalaSwarm
     protected override void OnStop()
     {
       EventLog.WriteEntry("Parando o serviço", EventLogEntryType.Information, 10002);
-      _timer.Enabled = false;
-
-      try
+      // Waits for a pass that is still running, so the two do not share the fields below and the
+      // pass does not re-arm the timer after the stop.
+      lock (_passLock)
       {
-        _serverNow = GetServerNow();
+        _timer.Enabled = false;
 
-        using (var connection = _context.CreateConnection(ServiceName))
+        try
         {
-          _auditRepository = new Infrastructure.AuditRepository(connection);
+          _serverNow = GetServerNow();
 
-          // The repository field is valid only inside this using block. Callees must not keep it.
-          KillAll();
+          using (var connection = _context.CreateConnection(ServiceName))
+          {
+            _auditRepository = new Infrastructure.AuditRepository(connection);
+
+            // The repository field is valid only inside this using block. Callees must not keep it.
+            KillAll();
+          }
         }
-      }
-      finally
-      {
-        _auditRepository = null;
-        _serverNow = null;
+        finally
+        {
+          _auditRepository = null;
+          _serverNow = null;
+        }
       }
     }
 
     private void OnTimer(object sender, ElapsedEventArgs e)
     {
       EventLog.WriteEntry("Analisando os processos", EventLogEntryType.Information, 10003);
-      _timer.Enabled = false;
-
-      try
+      lock (_passLock)
       {
-        _serverNow = GetServerNow();
+        _timer.Enabled = false;
 
-        using (var connection = _context.CreateConnection(ServiceName))
+        try
         {
-          _auditRepository = new Infrastructure.AuditRepository(connection);
+          _serverNow = GetServerNow();
 
-          // Expired instances are killed first so StartProcess refills their slots in the same
-          // pass. Libraries are refreshed before new instances start.
-          KillExpired();
-          UpdateDll();
-          StartProcess();
+          using (var connection = _context.CreateConnection(ServiceName))
+          {
+            _auditRepository = new Infrastructure.AuditRepository(connection);
+
+            // Expired instances are killed first so StartProcess refills their slots in the same
+            // pass. Libraries are refreshed before new instances start.
+            KillExpired();
+            UpdateDll();
+            StartProcess();
+          }
         }
-      }
-      finally
-      {
-        _auditRepository = null;
-        _serverNow = null;
+        finally
+        {
+          _auditRepository = null;
+          _serverNow = null;
 
-        // Later passes run two minutes after the previous one ends.
-        _timer.Interval = 120000;
-        _timer.Enabled = true;
+          // Later passes run two minutes after the previous one ends.
+          _timer.Interval = 120000;
+          _timer.Enabled = true;
 
-        EventLog.WriteEntry("Análise dos processos finalizada", EventLogEntryType.Information, 10003);
+          EventLog.WriteEntry("Análise dos processos finalizada", EventLogEntryType.Information, 10003);
+        }
       }
     }
 

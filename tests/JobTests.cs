@@ -143,10 +143,10 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
            handle, orchestrator, instances, status);
     }
 
-    private void AddRunningAudit(int handle, int orchestrator, int pid, DateTime login, DateTime lastUpdate)
+    private void AddRunningAudit(int handle, int orchestrator, int pid, DateTime login, DateTime lastUpdate, int process = 1)
     {
-      Exec("INSERT INTO MS_LOGINAUDITORIA (HANDLE, ORQUESTRADOR, PROCESSOSERVIDOR, PID, STATUS, DATALOGIN, ULTIMAATUALIZACAO) VALUES (@P0, @P1, 1, @P2, 42, @P3, @P4)",
-           handle, orchestrator, pid, login, lastUpdate);
+      Exec("INSERT INTO MS_LOGINAUDITORIA (HANDLE, ORQUESTRADOR, PROCESSOSERVIDOR, PID, STATUS, DATALOGIN, ULTIMAATUALIZACAO) VALUES (@P0, @P1, @P5, @P2, 42, @P3, @P4)",
+           handle, orchestrator, pid, login, lastUpdate, process);
     }
 
     private static void Invoke(Service service, string method, params object[] arguments)
@@ -155,18 +155,19 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
     }
 
     /// <summary>
-    /// Creates and starts the service as mono-service does, and waits until its first pass ends.
+    /// Creates and starts the service as mono-service does, and waits until its first pass logs the
+    /// text: its start ("Analisando") or its end ("finalizada").
     /// </summary>
-    private Service StartAndWaitForPass(params string[] extraArguments)
+    private Service StartAndWaitForPass(string text = "finalizada", params string[] extraArguments)
     {
       var args = new[] { "localhost", "ESCALA", Name }.Concat(extraArguments).ToArray();
       var service = new Service(args);
       _services.Add(service);
       Invoke(service, "OnStart", new object[] { args });
-      for (int i = 0; !Logged(10003, "finalizada"); i++)
+      for (int i = 0; !Logged(10003, text); i++)
       {
-        Assert.True(i < 120, "A primeira análise não terminou.");
-        Thread.Sleep(500);
+        Assert.True(i < 600, "A primeira análise não chegou a: " + text);
+        Thread.Sleep(100);
       }
 
       return service;
@@ -186,10 +187,10 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
         .Select(worker => worker.Id).ToList();
     }
 
-    private static System.Diagnostics.Process StartWorker(string processName)
+    private static System.Diagnostics.Process StartWorker(string processName, int? scheduling = null)
     {
       return System.Diagnostics.Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EscalaProcessSystem.exe"),
-        "localhost ESCALA /NOSPLASH" + new Process(Name, processName, 1, 2, null, null).CommandLine + " /usuario:system");
+        "localhost ESCALA /NOSPLASH" + new Process(Name, processName, 1, 2, null, scheduling).CommandLine + " /usuario:system");
     }
 
     [Fact]
@@ -198,6 +199,12 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
       AddProcess(1, "ATIVO", 2);
       AddProcess(2, "INATIVO", 1, status: 0);
       AddProcess(3, "ALHEIO", 1, orchestrator: 2);
+      // Schedule 10's worker runs and reports. Schedule 1, whose command line is the start of
+      // schedule 10's, still gets its own.
+      AddProcess(4, "AGENDADO", 1);
+      Exec("INSERT INTO MS_ORQUESTRADORAGENDAMENTO (ORQUESTRADORPROCESSO, AGENDAMENTO) VALUES (@P0, @P1)", 4, 1);
+      Exec("INSERT INTO MS_ORQUESTRADORAGENDAMENTO (ORQUESTRADORPROCESSO, AGENDAMENTO) VALUES (@P0, @P1)", 4, 10);
+      AddRunningAudit(1, 1, StartWorker("AGENDADO", 10).Id, DateTime.Now, DateTime.Now, process: 4);
 
       StartAndWaitForPass();
 
@@ -206,6 +213,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
       Assert.All(workers, pid => Assert.Contains("localhost ESCALA /NOSPLASH /PROCESSO:ATIVO /ORQUESTRADOR:TESTE /PARAM:EXPIRAEM|10 /usuario:system", File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ')));
       Assert.Empty(Workers("INATIVO"));
       Assert.Empty(Workers("ALHEIO"));
+      Assert.Equal(2, Workers("AGENDADO").Count);
     }
 
     [Fact]
@@ -241,7 +249,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
 
       Dispose();
       UseNewEventLog();
-      StartAndWaitForPass("/SEMESCALAEXE");
+      StartAndWaitForPass("finalizada", "/SEMESCALAEXE");
       Assert.False(Logged(10008));
     }
 
@@ -274,6 +282,14 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
       Assert.Empty(Workers("PARA"));
       Assert.Equal(85, Audit(1)[0]);
       Assert.Equal(42, Audit(2)[0]);
+
+      // A stop that comes while the pass is still starting workers waits for the pass to end.
+      UseNewEventLog();
+      service = StartAndWaitForPass("Analisando");
+      Invoke(service, "OnStop");
+      _services.Clear();
+
+      Assert.Empty(Workers("PARA"));
     }
   }
 }

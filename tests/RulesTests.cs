@@ -65,14 +65,14 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
     public void FinishedAuditTakesServerTimeAndSpanFromLogin()
     {
       var serverNow = new Domain.ServerNow("13-12-2026 11:00:00");
-      var audit = new Audit(7, null, null, null, new DateTime(2026, 12, 12, 9, 0, 0), null, 123, 42, null);
+      var audit = new Audit(7, null, null, null, new DateTime(2026, 12, 12, 8, 30, 0), null, 123, 42, null);
       audit.SetFinishedStatus(serverNow);
 
       Assert.Equal(85, audit.Status);
       Assert.Equal(serverNow.Date, audit.LogoutDate);
       Assert.Equal(serverNow.Date, audit.StatusDate);
       Assert.Equal(1, audit.Days);
-      Assert.Equal(2m, audit.Hours);
+      Assert.Equal(2.5m, audit.Hours);
 
       var withoutLogin = new Audit(8, 3, 4.5m, null, null, null, 0, 42, null);
       withoutLogin.SetFinishedStatus(serverNow);

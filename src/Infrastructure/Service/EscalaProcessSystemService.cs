@@ -35,8 +35,9 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure.Service
             }
         }
         /// <summary>
-        /// Substring match: an empty commandLine matches every worker whose command line can be
-        /// read.
+        /// Substring match of commandLine and the space that Start writes after it, so a line that
+        /// is the start of another's (schedule 1 and 10) does not match its workers. An empty
+        /// commandLine matches every worker whose command line can be read.
         /// </summary>
         public IEnumerable<int> GetRunningPid(string commandLine)
         {
@@ -54,7 +55,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure.Service
                 {
                     if (!current.HasExited)
                    {
-                        if (GetCommandLineByPid(current.Id).Contains(commandLine))
+                        if (GetCommandLineByPid(current.Id).Contains(commandLine + " "))
                         {
                             result.Add(current.Id);
                         }

@@ -18,19 +18,21 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure.Service
         public bool Execute(string commandLine)
         {
             var pathEscala = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Escala.exe");
-            var process = new System.Diagnostics.Process();
-            process.StartInfo = new ProcessStartInfo()
+            using (var process = new System.Diagnostics.Process())
             {
-                FileName = pathEscala,
-                Arguments = _systemServerName + " " + _systemName + " " + commandLine
-            };
-            process.Start();
-            // Blocks until exit. Only exit code 0 counts as success.
-            process.WaitForExit();
+                process.StartInfo = new ProcessStartInfo()
+                {
+                    FileName = pathEscala,
+                    Arguments = _systemServerName + " " + _systemName + " " + commandLine
+                };
+                process.Start();
+                // Blocks until exit. Only exit code 0 counts as success.
+                process.WaitForExit();
 
-            var sucess = process.ExitCode == 0;
+                var sucess = process.ExitCode == 0;
 
-            return sucess;
+                return sucess;
+            }
         }
     }
 }
