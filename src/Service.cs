@@ -69,7 +69,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
     {
       try
       {
-        EventLog.WriteEntry("Iniciando processo", EventLogEntryType.Information, 10000);
+        EventLog.WriteEntry("Iniciando processo", EventLogEntryType.Information, (int)EventId.OnCustomCommand);
         _timer.Enabled = false;
         StartProcess(command - 127);
       }
@@ -81,7 +81,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
 
     protected override void OnStart(string[] args)
     {
-      EventLog.WriteEntry("Iniciando o serviço", EventLogEntryType.Information, 10001);
+      EventLog.WriteEntry("Iniciando o serviço", EventLogEntryType.Information, (int)EventId.OnStart);
 
       _escalaProcessSystemService = new Infrastructure.Service.EscalaProcessSystemService(_systemServerName, _systemName);
       _escalaService = new Infrastructure.Service.EscalaService(_systemServerName, _systemName);
@@ -112,7 +112,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
 
     protected override void OnStop()
     {
-      EventLog.WriteEntry("Parando o serviço", EventLogEntryType.Information, 10002);
+      EventLog.WriteEntry("Parando o serviço", EventLogEntryType.Information, (int)EventId.OnStop);
       // Waits for a pass that is still running, so the two do not share the fields below and the
       // pass does not re-arm the timer after the stop.
       lock (_passLock)
@@ -141,7 +141,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
 
     private void OnTimer(object sender, ElapsedEventArgs e)
     {
-      EventLog.WriteEntry("Analisando os processos", EventLogEntryType.Information, 10003);
+      EventLog.WriteEntry("Analisando os processos", EventLogEntryType.Information, (int)EventId.OnTimer);
       lock (_passLock)
       {
         _timer.Enabled = false;
@@ -170,7 +170,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
           _timer.Interval = 120000;
           _timer.Enabled = true;
 
-          EventLog.WriteEntry("Análise dos processos finalizada", EventLogEntryType.Information, 10003);
+          EventLog.WriteEntry("Análise dos processos finalizada", EventLogEntryType.Information, (int)EventId.OnTimer);
         }
       }
     }
@@ -244,7 +244,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
           }
           catch (Exception ex)
           {
-            EventLog.WriteEntry($"Erro ao parar o processo {process.Name} do pid {pid}.\n\nErro: {ex.Message}", EventLogEntryType.Error, 10006);
+            EventLog.WriteEntry($"Erro ao parar o processo {process.Name} do pid {pid}.\n\nErro: {ex.Message}", EventLogEntryType.Error, (int)EventId.KillProcesses);
           }
         }
 
@@ -257,7 +257,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
           }
           catch(Exception ex)
           {
-            EventLog.WriteEntry($"Erro ao finalizar a auditoria do processo {process.Name} do handle {audit.Handle}.\n\nErro: {ex.Message}", EventLogEntryType.Error, 10006);
+            EventLog.WriteEntry($"Erro ao finalizar a auditoria do processo {process.Name} do handle {audit.Handle}.\n\nErro: {ex.Message}", EventLogEntryType.Error, (int)EventId.KillProcesses);
           }
         }
       }
@@ -283,7 +283,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
           }
           catch (Exception ex)
           {
-            EventLog.WriteEntry($"Erro ao parar o processo {process.Name} do pid {pid} expirado.\n\nErro: {ex.Message}", EventLogEntryType.Error, 10005);
+            EventLog.WriteEntry($"Erro ao parar o processo {process.Name} do pid {pid} expirado.\n\nErro: {ex.Message}", EventLogEntryType.Error, (int)EventId.KillOnlyExpired);
           }
         }
         
@@ -300,7 +300,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
           }
           catch(Exception ex)
           {
-            EventLog.WriteEntry($"Erro ao finalizar a auditoria do processo {process.Name} do handle {audit.Handle} expirado.\n\nErro: {ex.Message}", EventLogEntryType.Error, 10005);
+            EventLog.WriteEntry($"Erro ao finalizar a auditoria do processo {process.Name} do handle {audit.Handle} expirado.\n\nErro: {ex.Message}", EventLogEntryType.Error, (int)EventId.KillOnlyExpired);
           }
         }
       }
@@ -342,11 +342,11 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       
       if (_escalaService.Execute("/DIRINSTALL:" + AppDomain.CurrentDomain.BaseDirectory + " /NOSPLASH /NOEXEC"))
       {
-        EventLog.WriteEntry("Dlls atuazadas com sucesso.", EventLogEntryType.Information, 10008);
+        EventLog.WriteEntry("Dlls atuazadas com sucesso.", EventLogEntryType.Information, (int)EventId.UpdateDlls);
       }
       else
       {
-        EventLog.WriteEntry("Não foi possível atualizar as dlls.", EventLogEntryType.Warning, 10008);
+        EventLog.WriteEntry("Não foi possível atualizar as dlls.", EventLogEntryType.Warning, (int)EventId.UpdateDlls);
       }
 
       _nextDllUpdate = _serverNow.Date.AddMinutes(10);
