@@ -91,7 +91,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
     public void SetFinishedStatus(Domain.ServerNow serverNow)
     {
       _logoutDate = serverNow.Date;
-      _status = 85;
+      _status = (int)EscalaSwarm.Status.Finished;
       _statusDate = serverNow.Date;
 
       var span = _logoutDate - _loginDate;

@@ -16,11 +16,11 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure
     {
       switch (databaseType)
       {
-        case 0:
-        case 1:
-        case 2:
-        case 4:
-        case 5:
+        case (int)DatabaseType.MSSQL2000:
+        case (int)DatabaseType.MSSQL2005:
+        case (int)DatabaseType.MSSQL2008:
+        case (int)DatabaseType.MSSQL2012:
+        case (int)DatabaseType.MSSQL2014:
           _connection = new SqlConnection(connectionString);
           _connection.Open();
           IsOracle = false;

@@ -31,11 +31,11 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure
 
       switch (_databaseType)
       {
-        case 0:
-        case 1:
-        case 2:
-        case 4:
-        case 5:
+        case (int)DatabaseType.MSSQL2000:
+        case (int)DatabaseType.MSSQL2005:
+        case (int)DatabaseType.MSSQL2008:
+        case (int)DatabaseType.MSSQL2012:
+        case (int)DatabaseType.MSSQL2014:
           // Values are inserted as they are, so none may contain ';'. The application name is the
           // service name, which identifies its sessions on the server.
           connectionString = "Application Name=" + connectionName + "; Server=" + _serverName + "; Database=" + _databaseName + "; Uid=" + _user + "; Pwd=" + _pass + ";";
