@@ -55,7 +55,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       if (scheduling != null)
       {
         sb.Append(string.Format(";AGENDAMENTO|{0}",
-                                scheduling ?? 0));
+                                scheduling));
       }
 
       _commandLine = sb.ToString();

@@ -50,7 +50,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure
       if (_isOracle == false)
       {
         _sqlCommand = new SqlCommand();
-        _sqlCommand.Connection = (SqlConnection)connection;
+        _sqlCommand.Connection = connection;
       }
     }
 

@@ -36,7 +36,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure
       {
         // Clearing the pool before disposing means the connection is discarded rather than kept
         // pooled between passes.
-        SqlConnection.ClearPool((SqlConnection)this);
+        SqlConnection.ClearPool(this);
       }
       
       _connection.Dispose();

@@ -29,9 +29,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Infrastructure.Service
                 // Blocks until exit. Only exit code 0 counts as success.
                 process.WaitForExit();
 
-                var sucess = process.ExitCode == 0;
-
-                return sucess;
+                return process.ExitCode == 0;
             }
         }
     }
