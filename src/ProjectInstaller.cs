@@ -27,7 +27,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       var server = Context.Parameters["SERVIDOR"]?.Trim();
       var system = Context.Parameters["SISTEMA"]?.Trim();
       var serviceName = Context.Parameters["NOMESERVICO"]?.Trim();
-      var escalaExe = Context.Parameters["SEMESCALAEXE"];
+      var withoutEscalaExe = Context.Parameters["SEMESCALAEXE"];
       
       if (string.IsNullOrEmpty(server))
       {
@@ -47,7 +47,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       serviceInstaller1.ServiceName = serviceName;
       
       // Only the exact value "S" adds the flag. Anything else passes an empty argument.
-      escalaExe = escalaExe == "S" ? "/SEMESCALAEXE" : "";
+      withoutEscalaExe = withoutEscalaExe == "S" ? "/SEMESCALAEXE" : "";
       
       // Runs after ServiceName is set so the display name shows the instance name, letting several
       // instances be told apart.
@@ -56,7 +56,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm
       // The values are joined by spaces, so none may contain a space or it splits into extra
       // arguments.
       Context.Parameters["assemblypath"] = 
-        $"\"{Context.Parameters["assemblypath"]}\" {server} {system} {serviceName} {escalaExe}";
+        $"\"{Context.Parameters["assemblypath"]}\" {server} {system} {serviceName} {withoutEscalaExe}";
 
       base.OnBeforeInstall(savedState);
     }

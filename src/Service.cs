@@ -310,21 +310,21 @@ namespace Dorbera.Tecnologia.EscalaSwarm
     {
       foreach (var process in _processes)
       {
-        int numberOfInstancesExecuted = 0;
+        int numberOfInstancesToStart = 0;
 
         // Handle 0 tops up to NumberOfInstances. A surplus gives a negative count, which starts
         // nothing and kills nothing.
         if (handle == 0)
         {
-          numberOfInstancesExecuted =
+          numberOfInstancesToStart =
             process.NumberOfInstances - _escalaProcessSystemService.GetRunningPid(process.CommandLine).Count();
         }
         else if (handle == process.Handle)
         {
-          numberOfInstancesExecuted = 1;
+          numberOfInstancesToStart = 1;
         }
 
-        for (int i = 1; i <= numberOfInstancesExecuted; i++)
+        for (int i = 1; i <= numberOfInstancesToStart; i++)
         {
           _escalaProcessSystemService.Start(process.CommandLine);
         }
