@@ -164,7 +164,7 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
       var service = new Service(args);
       _services.Add(service);
       Invoke(service, "OnStart", new object[] { args });
-      for (int i = 0; !Logged(10003, text); i++)
+      for (int i = 0; !Logged(EventId.OnTimer, text); i++)
       {
         Assert.True(i < 600, "A primeira análise não chegou a: " + text);
         Thread.Sleep(100);
@@ -173,11 +173,11 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
       return service;
     }
 
-    private bool Logged(int eventId, string text = "")
+    private bool Logged(EventId eventId, string text = "")
     {
       var folder = Path.Combine(_log, "Application");
       return Directory.Exists(folder) && Directory.GetFiles(folder, "*.log")
-        .Select(File.ReadAllText).Any(entry => entry.StartsWith($"InstanceID: {eventId}\n") && entry.Contains(text));
+        .Select(File.ReadAllText).Any(entry => entry.StartsWith($"InstanceID: {(int)eventId}\n") && entry.Contains(text));
     }
 
     private static List<int> Workers(string processName)
@@ -245,12 +245,12 @@ namespace Dorbera.Tecnologia.EscalaSwarm.Tests
     public void PassRefreshesLibrariesUnlessToldNot()
     {
       StartAndWaitForPass();
-      Assert.True(Logged(10008));
+      Assert.True(Logged(EventId.UpdateDlls));
 
       Dispose();
       UseNewEventLog();
       StartAndWaitForPass("finalizada", "/SEMESCALAEXE");
-      Assert.False(Logged(10008));
+      Assert.False(Logged(EventId.UpdateDlls));
     }
 
     [Fact]
